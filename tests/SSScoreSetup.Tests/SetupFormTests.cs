@@ -90,6 +90,14 @@ namespace SSScoreSetup.Tests
         }
 
         [Fact]
+        public void PressOnAnEmptyPartOfTheWindowLeavesItOpen()
+        {
+            Open();
+            Click(100, 20);
+            Assert.True(_form.Visible);
+        }
+
+        [Fact]
         public void EnterOpensTheOptionsPageAndEscGoesBack()
         {
             Open();
@@ -130,6 +138,73 @@ namespace SSScoreSetup.Tests
             Click(770, 510);
             Assert.Equal(1, State);
             Assert.Equal("请不要直接装在磁盘根目录。", Get<string>("_inlineError"));
+        }
+
+        [Fact]
+        public void InstallsWithBothOptionsAndReachesTheFinishPage()
+        {
+            string dir = Path.Combine(_home, "SSScore Pro");
+            OpenOptions(dir);
+            Click(380, 385);
+            Click(770, 510);
+            Pump(() => Get<double>("_progress") == 100);
+            string log = File.ReadAllText(Get<string>("_logPath"));
+            Assert.Contains("desktopicon", log);
+            Assert.Contains("associate", log);
+            Pump(() => State == 3);
+            Assert.True(File.Exists(Path.Combine(dir, "ssscore.exe")));
+            Assert.True(File.Exists(Path.Combine(_home, "Desktop", "书笙乐谱Pro.url")));
+            Assert.False(Directory.Exists(Path.GetDirectoryName(Get<string>("_logPath"))));
+        }
+
+        [Fact]
+        public void FailedInstallShowsTheErrorPageAndRetryReturnsToOptions()
+        {
+            string file = Path.Combine(_home, "file");
+            File.WriteAllText(file, "");
+            OpenOptions(Path.Combine(file, "SSScore Pro"));
+            Key(Keys.Enter);
+            Pump(() => State == 4);
+            Assert.Contains("安装内核返回错误代码 1", Get<string>("_error"));
+            Directory.Delete(Path.GetDirectoryName(Get<string>("_logPath")), true);
+            Key(Keys.Enter);
+            Assert.Equal(1, State);
+        }
+
+        [Fact]
+        public void ClosingWhileInstallingIsRefused()
+        {
+            OpenOptions(Path.Combine(_home, "SSScore Pro"));
+            Key(Keys.Enter);
+            _form.Close();
+            Assert.Equal(2, State);
+            Assert.False(_form.IsDisposed);
+            Assert.Equal("正在装订，请让这本书再写一会儿…", Get<string>("_status"));
+            Pump(() => State == 3);
+        }
+
+        [Fact]
+        public void DemoModeReachesTheFinishPageWithoutAPayload()
+        {
+            SetupForm.DemoMode = true;
+            string dir = Path.Combine(_home, "SSScore Pro");
+            OpenOptions(dir);
+            Key(Keys.Enter);
+            Pump(() => State == 3);
+            Assert.False(Directory.Exists(dir));
+            Assert.Null(Get<string>("_logPath"));
+        }
+
+        [Fact]
+        public void AnExistingUninstallKeyIsReportedAsTheOldVersion()
+        {
+            Registry.CurrentUser.CreateSubKey(UninstallKey).Close();
+            try
+            {
+                Open();
+                Assert.True(Get<bool>("_oldVersionFound"));
+            }
+            finally { Registry.CurrentUser.DeleteSubKeyTree(UninstallKey); }
         }
     }
 }

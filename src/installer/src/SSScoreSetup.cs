@@ -423,7 +423,7 @@ namespace SSScoreSetup
             catch { _inlineError = "这个位置不是有效路径。"; Invalidate(); return; }
             if (dir.Length <= 3) { _inlineError = "请不要直接装在磁盘根目录。"; Invalidate(); return; }
             string win = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Windows);
-            if (dir.StartsWith(win, StringComparison.OrdinalIgnoreCase)) { _inlineError = "请不要装进 Windows 系统目录。"; Invalidate(); return; }
+            if (win.Length > 0 && dir.StartsWith(win, StringComparison.OrdinalIgnoreCase)) { _inlineError = "请不要装进 Windows 系统目录。"; Invalidate(); return; }
             _installDir = dir;
             _inlineError = "";
             _state = StateInstalling;
