@@ -34,12 +34,11 @@ static class Payload
         try
         {
             Log("Setup: " + String.Join(" ", args));
-            Log("Tasks: " + tasks);
             Directory.CreateDirectory(dir);
             string app = Path.Combine(dir, "ssscore.exe");
             File.Copy(self, app, true);
             Log("Installed: " + app);
-            foreach (string task in tasks.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (string task in tasks.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 if (task == "desktopicon")
                 {

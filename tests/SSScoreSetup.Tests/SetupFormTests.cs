@@ -28,7 +28,7 @@ namespace SSScoreSetup.Tests
 
         public void Dispose()
         {
-            if (_form != null && !_form.IsDisposed) { Set("_allowClose", true); _form.Dispose(); }
+            if (_form != null) _form.Dispose();
             SetupForm.DemoMode = false;
             Environment.SetEnvironmentVariable("HOME", _oldHome);
             Directory.Delete(_home, true);
