@@ -35,8 +35,8 @@ namespace SSScoreSetup
         Icon _appIcon;
         Image _appBitmap;
 
-        int _state = 0;
-        int _transitionFrom = 0;
+        int _state = StateCover;
+        int _transitionFrom = StateCover;
         double _transition = 0;
         Timer _transitionTimer;
         double _progress = 0;
@@ -90,7 +90,7 @@ namespace SSScoreSetup
             _hero = Resources.LoadImage("HeroImage");
 
             _installDir = Path.Combine(
-                System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles),
+                Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
                 "SSScore Pro");
             _desktopShortcut = false;
             _associateFiles = true;
@@ -422,7 +422,7 @@ namespace SSScoreSetup
             try { dir = Path.GetFullPath(dir); }
             catch { _inlineError = "这个位置不是有效路径。"; Invalidate(); return; }
             if (dir.Length <= 3) { _inlineError = "请不要直接装在磁盘根目录。"; Invalidate(); return; }
-            string win = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Windows);
+            string win = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
             if (win.Length > 0 && dir.StartsWith(win, StringComparison.OrdinalIgnoreCase)) { _inlineError = "请不要装进 Windows 系统目录。"; Invalidate(); return; }
             _installDir = dir;
             _inlineError = "";
@@ -452,7 +452,7 @@ namespace SSScoreSetup
             {
                 if (DemoMode || Environment.GetEnvironmentVariable("SSSCORE_UI_DEMO") == "1")
                 {
-                    System.Threading.Thread.Sleep(4200);
+                    Thread.Sleep(4200);
                     BeginInvoke((Action<int>)OnInstallExit, 0);
                     return;
                 }
@@ -602,11 +602,11 @@ namespace SSScoreSetup
             {
                 float t = (float)_transition;
                 GraphicsState st = e.Graphics.Save();
-                e.Graphics.TranslateTransform(-900f * t, 0);
+                e.Graphics.TranslateTransform(-W * t, 0);
                 DrawState(e.Graphics, _transitionFrom);
                 e.Graphics.Restore(st);
                 st = e.Graphics.Save();
-                e.Graphics.TranslateTransform(900f * (1 - t), 0);
+                e.Graphics.TranslateTransform(W * (1 - t), 0);
                 DrawState(e.Graphics, _state);
                 e.Graphics.Restore(st);
             }
@@ -743,8 +743,7 @@ namespace SSScoreSetup
             }
             Theme.DottedLine(g, 370, 262, 846, 262, Theme.Line);
             Theme.Text(g, "安放位置", Theme.Sans(9f, FontStyle.Bold), Theme.Ink, 370, 276, 160, 20, StringAlignment.Near, StringAlignment.Center);
-            string shownPath = _installDir;
-            Theme.Text(g, shownPath, Theme.Sans(9.5f, FontStyle.Regular), Theme.Ink, 370, 300, 390, 24, StringAlignment.Near, StringAlignment.Center);
+            Theme.Text(g, _installDir, Theme.Sans(9.5f, FontStyle.Regular), Theme.Ink, 370, 300, 390, 24, StringAlignment.Near, StringAlignment.Center);
             Theme.DottedLine(g, 370, 326, 820, 326, Theme.Line);
             Theme.Text(g, "更改…", Theme.Sans(8.5f, FontStyle.Regular), _hover == "path" ? Theme.Vermilion : Theme.Green, 790, 300, 50, 24, StringAlignment.Near, StringAlignment.Center);
             if (_inlineError.Length > 0)
