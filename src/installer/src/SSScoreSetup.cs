@@ -92,8 +92,6 @@ namespace SSScoreSetup
             _installDir = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
                 "SSScore Pro");
-            _desktopShortcut = false;
-            _associateFiles = true;
             _oldVersionFound = DetectOldVersion();
 
             Load += SetupForm_Load;
